@@ -75,7 +75,7 @@ public static class CredentialStore
             // The unmanaged copy is zeroed before it is freed and the managed bytes are cleared.
             // This happens even when CredWrite fails.
             Marshal.Copy(new byte[bytes.Length], 0, b, bytes.Length);
-            Array.Clear(bytes);
+            Array.Clear(bytes, 0, bytes.Length);
             Marshal.FreeHGlobal(b);
         }
     }

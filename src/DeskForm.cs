@@ -151,7 +151,7 @@ public class DeskForm : Form
             // The header's logout form is posted with its own field values. Failure is only
             // logged, so the local sign-out always goes ahead.
             if (logout != null)
-                await _panel.PostAsync(_panel.Resolve("?p=logout"), PageView.FormValues(logout));
+                await _panel.PostAsync(_panel.Resolve("?p=logout"), PageView.FormValues(logout, null, null));
         }
         catch (Exception ex) { Log.Error(ex, nameof(SignOutAsync)); }
 
@@ -282,7 +282,7 @@ public class DeskForm : Form
         _page = page;
         _col.SuspendLayout();
         // Clear alone would leave the old controls undisposed.
-        foreach (Control c in _col.Controls) c.Dispose();
+        foreach (Control c in _col.Controls.Cast<Control>().ToList()) c.Dispose();
         _col.Controls.Clear();
 
         // The width uses the same formula as the Resize handler.
@@ -299,7 +299,7 @@ public class DeskForm : Form
         var messages = page.Messages;
         _lastMessages = string.Join(" ", messages.Select(m => m.Text));
         // A problem message wins. Otherwise any message plays Page, and none plays Quiet.
-        Sounds.Play(messages.Any(m => m.Problem) ? Sound.Problem : messages.Count > 0 ? Sound.Page : Sound.Quiet);
+        Sounds.Play(messages.Any(m => m.Error) ? Sound.Problem : messages.Count > 0 ? Sound.Page : Sound.Quiet);
         SetStatus(_lastMessages.Length > 0 ? _lastMessages : page.Title);
         (view.First ?? (Control)_col).Focus();
 
@@ -365,7 +365,8 @@ public class DeskForm : Form
             Cmd("&Back", Keys.Alt | Keys.Left, GoBack), Cmd("&Forward", Keys.Alt | Keys.Right, GoForward),
             LinkTo("&Mailing Lists", "lists", Keys.Alt | Keys.Home),
             Cmd("&Reload", Keys.F5, () => _page == null || _panel == null ? Task.CompletedTask : OpenAsync(_page.Url, false)),
-            new ToolStripSeparator());
+            new ToolStripSeparator(),
+            Cmd("&Find a Tool...", Keys.None, FindTool));
         foreach (var (label, pg) in App.Menu) go.DropDownItems.Add(LinkTo(label, pg));
         go.DropDownItems.Add(new ToolStripSeparator());
         go.DropDownItems.Add(LinkTo("&My Password and Contact Information", "me"));

@@ -74,7 +74,7 @@ public class Panel
         {
             CookieContainer = _cookies,
             AllowAutoRedirect = true,
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
         });
 
         _http.Timeout = TimeSpan.FromMinutes(5);
