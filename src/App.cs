@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace TalkPanelDesk;
@@ -17,6 +18,10 @@ public static class App
     public static readonly (string Label, string Page)[] Menu = { ("Make a &New List", "newlist") };
 
     /// <summary>Opens an address in the default web browser.</summary>
-    public static void OpenUrl(string url) =>
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+    public static void OpenUrl(string url)
+    {
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
+        // Mono's shell finds no program for an address: the desktop's opener is asked instead.
+        catch (Win32Exception) { Process.Start("xdg-open", "\"" + url + "\"")?.Dispose(); }
+    }
 }

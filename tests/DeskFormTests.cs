@@ -1,0 +1,52 @@
+using System.Reflection;
+using static TalkPanelDesk.Tests.Stand;
+
+namespace TalkPanelDesk.Tests;
+
+public class DeskFormTests
+{
+    static Task Open(DeskForm f, string query) => (Task)typeof(DeskForm)
+        .GetMethod("OpenAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+        .Invoke(f, new object[] { Field<Panel>(f, "_panel")!.Resolve(query), true });
+
+    static PanelPage Page(DeskForm f) => Field<PanelPage>(f, "_page")!;
+
+    static IEnumerable<Control> Shown(DeskForm f) => f.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Control>();
+
+    [Fact]
+    public void A_remembered_sign_in_opens_Mailing_Lists_and_a_GET_form_goes_as_a_query()
+    {
+        Desk(f =>
+        {
+            Assert.Equal("Mailing Lists - List Desk - localhost", f.Text);
+            var shown = Shown(f).ToList();
+
+            var task = Open(f, "?p=home");
+            Until(() => task.IsCompleted);
+            Assert.All(shown, c => Assert.True(c.IsDisposed));
+            Control<TextBox>(f.Controls.OfType<FlowLayoutPanel>().Single(), "Find a tool").Text = "back";
+            Shown(f).OfType<Button>().Single(b => b.Text == "Search").PerformClick();
+            Until(() => Page(f).Url.Query.Contains("q="));
+
+            Assert.Equal("?p=home&q=back", Page(f).Url.Query);
+            Assert.Equal(new[] { "Backup" }, Page(f).Doc.DocumentNode.SelectNodes("//main//li").Select(Panel.Text));
+        });
+    }
+
+    [Fact]
+    public void A_page_opens_after_the_sign_in_ran_out()
+    {
+        Desk(f =>
+        {
+            var panel = Field<Panel>(f, "_panel")!;
+            var logout = PageView.FormValues(Page(f).Doc.DocumentNode.SelectSingleNode("//header//form"), null, null);
+            var ended = panel.PostAsync(panel.Resolve("?p=logout"), logout);
+            Until(() => ended.IsCompleted);
+
+            var task = Open(f, "?p=newlist");
+            Until(() => task.IsCompleted);
+            Assert.Equal("Make a New List", Page(f).Title);
+            Assert.False(Page(f).IsLogin);
+        });
+    }
+}
