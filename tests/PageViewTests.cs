@@ -33,15 +33,15 @@ public class PageViewTests
         var (view, col) = Build(p, page);
         Control<TextBox>(col, "Description").Text = "Changed by a test";
         col.Controls.OfType<CheckBox>().Single(c => c.Text == "Keep an archive").Checked = false;
-        var save = Node(page, "//main//button[@value='settings']");
+        var (settings, save) = Button(page, "settings");
 
-        var values = view.Values(save.Ancestors("form").First(), save);
+        var values = view.Values(settings, save);
         Assert.Contains(new KeyValuePair<string, string>("description", "Changed by a test"), values);
         Assert.DoesNotContain(values, v => v.Key == "archive");
 
-        var policy = Node(page, "//main//button[@value='policy']");
+        var (policy, policySave) = Button(page, "policy");
         Control<ComboBox>(col, "Who may join").SelectedIndex = 2;
-        Assert.Equal(new[] { "invite" }, view.Values(policy.Ancestors("form").First(), policy)
+        Assert.Equal(new[] { "invite" }, view.Values(policy, policySave)
             .Where(v => v.Key == "join").Select(v => v.Value));
 
         var reply = Assert.IsType<PanelPage>(await p.PostAsync(p.Resolve("?p=list&list=" + List), values));

@@ -38,8 +38,7 @@ public class PanelTests
     {
         var p = await SignedInAsync();
         var page = await PageAsync(p, "?p=list&list=" + List);
-        var button = Node(page, "//main//button[@value='download']");
-        var form = button.Ancestors("form").First();
+        var (form, button) = Button(page, "download");
 
         var file = Assert.IsType<PanelFile>(await p.PostAsync(p.Resolve(form.GetAttributeValue("action", "")),
             PageView.FormValues(form, button, null)));
@@ -52,8 +51,7 @@ public class PanelTests
     {
         var p = await SignedInAsync();
         var page = await PageAsync(p, "?p=list&list=" + List);
-        var button = Node(page, "//main//button[@value='add']");
-        var form = button.Ancestors("form").First();
+        var (form, button) = Button(page, "add");
         var path = Path.GetTempFileName();
         File.WriteAllText(path, "from.a.file@example.net\n");
 

@@ -77,6 +77,13 @@ static class Stand
 
     public static HtmlNode Node(PanelPage page, string xpath) => page.Doc.DocumentNode.SelectSingleNode(xpath);
 
+    /// <summary>The form of the button that sends the given "do".</summary>
+    public static (HtmlNode Form, HtmlNode Button) Button(PanelPage page, string value)
+    {
+        var button = Node(page, $"//main//button[@value='{value}']");
+        return (button.Ancestors("form").First(), button);
+    }
+
     /// <summary>A DeskForm that signs in by itself with the remembered sign-in.</summary>
     public static void Desk(Action<DeskForm> body)
     {
