@@ -11,7 +11,9 @@ public class DeskFormTests
 
     static PanelPage Page(DeskForm f) => Field<PanelPage>(f, "_page")!;
 
-    static IEnumerable<Control> Shown(DeskForm f) => f.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Control>();
+    static FlowLayoutPanel Col(DeskForm f) => Field<FlowLayoutPanel>(f, "_col")!;
+
+    static IEnumerable<Control> Shown(DeskForm f) => Col(f).Controls.Cast<Control>();
 
     [Fact]
     public void A_remembered_sign_in_opens_Mailing_Lists_and_a_GET_form_goes_as_a_query()
@@ -24,7 +26,7 @@ public class DeskFormTests
             var task = Open(f, "?p=home");
             Until(() => task.IsCompleted);
             Assert.All(shown, c => Assert.True(c.IsDisposed));
-            Control<TextBox>(f.Controls.OfType<FlowLayoutPanel>().Single(), "Find a tool").Text = "back";
+            Control<TextBox>(Col(f), "Find a tool").Text = "back";
             Shown(f).OfType<Button>().Single(b => b.Text == "Search").PerformClick();
             Until(() => Page(f).Url.Query.Contains("q="));
 
@@ -38,9 +40,7 @@ public class DeskFormTests
     {
         Desk(f =>
         {
-            var panel = Field<Panel>(f, "_panel")!;
-            var logout = PageView.FormValues(Page(f).Doc.DocumentNode.SelectSingleNode("//header//form"), null, null);
-            var ended = panel.PostAsync(panel.Resolve("?p=logout"), logout);
+            var ended = EndSessionAsync(Field<Panel>(f, "_panel")!, Page(f));
             Until(() => ended.IsCompleted);
 
             var task = Open(f, "?p=newlist");

@@ -23,7 +23,7 @@ public class PanelTests
     {
         var p = await SignedInAsync();
         var lists = await PageAsync(p, "?p=lists");
-        await p.PostAsync(p.Resolve("?p=logout"), PageView.FormValues(Node(lists, "//header//form"), null, null));
+        await EndSessionAsync(p, lists);
         Assert.True((await PageAsync(p, "?p=lists")).IsLogin);
 
         Assert.True(await p.SignInAgainAsync());

@@ -60,6 +60,10 @@ static class Stand
         return p;
     }
 
+    /// <summary>Ends the session on the panel with the page's own sign-out form.</summary>
+    public static Task<object> EndSessionAsync(Panel p, PanelPage page) =>
+        p.PostAsync(p.Resolve("?p=logout"), PageView.FormValues(Node(page, "//header//form"), null, null));
+
     public static async Task<PanelPage> PageAsync(Panel p, string query) =>
         Assert.IsType<PanelPage>(await p.GetAsync(p.Resolve(query)));
 
