@@ -56,9 +56,10 @@ public class DeskForm : Form
         // Keep the page's controls as wide as the window.
         Resize += (_, _) =>
         {
-            // Only controls already wider than 600 are stretched. Narrower ones keep their size.
+            // Only the controls built at the page's width (multiline boxes and lists) are stretched.
+            // Single-line boxes keep their size.
             foreach (Control? c in _col.Controls)
-                if (c is TextBox or ListBox && c.Width > 600)
+                if (c is TextBox { Multiline: true } or ListBox)
                     c.Width = Math.Max(600, _col.ClientSize.Width - 40);
         };
     }
@@ -189,9 +190,8 @@ public class DeskForm : Form
         // A form with no action attribute defaults to the current page's path and query.
         var actionAttr = form.GetAttributeValue("action", _page?.Url.PathAndQuery ?? "");
         var action = _panel.Resolve(actionAttr);
-        // An empty action (or pointing back at the page with no action attribute) means the same page.
-        if (action.ToString() == _panel.Base.ToString() && _page != null
-            && form.GetAttributeValue("action", null) == null)
+        // An empty action attribute means the same page.
+        if (_page != null && form.GetAttributeValue("action", null) == "")
             action = _page.Url;
 
         var values = view.Values(form, button);
@@ -324,6 +324,8 @@ public class DeskForm : Form
 
     private async Task GoBack()
     {
+        // While a page is loading, OpenAsync would open nothing, so the history stays as it is.
+        if (_busy) return;
         if (_back.Count == 0) { ScreenReader.Speak(this, "Nothing to go back to.", true); return; }
         var u = _back[^1];
         _back.RemoveAt(_back.Count - 1);
@@ -335,6 +337,7 @@ public class DeskForm : Form
 
     private async Task GoForward()
     {
+        if (_busy) return;
         if (_forward.Count == 0) { ScreenReader.Speak(this, "Nothing to go forward to.", true); return; }
         var u = _forward[^1];
         _forward.RemoveAt(_forward.Count - 1);

@@ -93,7 +93,7 @@ public class PageView
             case "a": AddInlineLink(n); return;
             case "code": case "pre":
                 // Keep line breaks.
-                _text.Add(WebUtility.HtmlDecode(n.InnerText).TrimEnd());
+                _text.Add(WebUtility.HtmlDecode(n.InnerText).TrimEnd().Replace("\r\n", "\n").Replace("\n", "\r\n"));
                 return;
             case "dl":
                 // A term is joined to the definition that follows it.
@@ -383,10 +383,10 @@ public class PageView
             }
             else
             {
-                var buttons = el.SelectNodes(".//button|.//input[@type='submit']")?.ToList() ?? new();
-                // Only text, password, email and number inputs, selects and textareas count as
-                // fields here. A form of checkboxes and buttons gives one action per button.
-                var fields = el.SelectSingleNode(".//input[@type='text' or @type='password' or @type='email' or @type='number']|.//select|.//textarea") != null;
+                var buttons = el.SelectNodes(".//button[not(@type='button')]|.//input[@type='submit']")?.ToList() ?? new();
+                // Only text (typed or not), password, email and number inputs, selects and textareas
+                // count as fields here. A form of checkboxes and buttons gives one action per button.
+                var fields = el.SelectSingleNode(".//input[not(@type) or @type='text' or @type='password' or @type='email' or @type='number']|.//select|.//textarea") != null;
                 if (fields)
                     // A form with fields is one action.
                     list.Add(new RowAction("Open the form: " + (buttons.Count > 0 ? ButtonText(buttons[0]) : "Send"), null, el, null));
@@ -626,7 +626,7 @@ public class PageView
             var help = HelpFor(r);
             // A radio without a value counts as "on", the same default FormValues compares
             // against.
-            combo.Items.Add(new Opt(r.GetAttributeValue("value", "on"), help.Length > 0 ? text + ": " + help : text));
+            combo.Items.Add(new Opt(WebUtility.HtmlDecode(r.GetAttributeValue("value", "on")), help.Length > 0 ? text + ": " + help : text));
         }
         var sel = radios.FindIndex(r => r.GetAttributeValue("checked", null) != null);
         // When no radio is checked, the first is selected. A bound group therefore always sends a
@@ -643,6 +643,8 @@ public class PageView
 
     private void AddSubmit(HtmlNode form, HtmlNode button)
     {
+        // A button of type "button" only runs the page's script, so it gets no control.
+        if (button.GetAttributeValue("type", "") == "button") return;
         var text = ButtonText(button);
         var b = new Button { Text = text.Replace("&", "&&"), AutoSize = true, AccessibleName = text,
             Enabled = button.GetAttributeValue("disabled", null) == null };

@@ -36,6 +36,24 @@ public class DeskFormTests
     }
 
     [Fact]
+    public void A_form_with_an_empty_action_is_sent_to_its_own_page()
+    {
+        Desk(f =>
+        {
+            var task = Open(f, "?p=list&list=" + List);
+            Until(() => task.IsCompleted);
+            var shown = Page(f);
+            Button(shown, "settings").Form.SetAttributeValue("action", "");
+            Control<TextBox>(Col(f), "Description").Text = "Sent to its own page";
+            Shown(f).OfType<Button>().Last(b => b.Text == "Save").PerformClick();
+            Until(() => Page(f) != shown);
+
+            Assert.Equal(List, Page(f).Title);
+            Assert.Equal("Sent to its own page", Node(Page(f), "//main//input[@name='description']").GetAttributeValue("value", ""));
+        });
+    }
+
+    [Fact]
     public void A_page_opens_after_the_sign_in_ran_out()
     {
         Desk(f =>

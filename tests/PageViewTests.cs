@@ -1,3 +1,4 @@
+using System.Reflection;
 using static TalkPanelDesk.Tests.Stand;
 
 namespace TalkPanelDesk.Tests;
@@ -47,5 +48,25 @@ public class PageViewTests
         var reply = Assert.IsType<PanelPage>(await p.PostAsync(p.Resolve("?p=list&list=" + List), values));
         Assert.Equal("Changed by a test", Node(reply, "//main//input[@name='description']").GetAttributeValue("value", ""));
         Assert.Null(Node(reply, "//main//input[@name='archive' and @checked]"));
+    });
+
+    [Fact]
+    public void A_script_button_gets_no_control_and_a_row_form_with_a_field_is_one_action() => OnUi(() =>
+    {
+        var p = new Panel("localhost", false);
+        var doc = new HtmlAgilityPack.HtmlDocument();
+        doc.LoadHtml("<main><form method='post'><input type='password' name='password'>" +
+            "<button type='button'>Show</button><button name='do' value='save'>Save</button></form>" +
+            "<table><tr><th>Name</th><th>Actions</th></tr><tr><td>a</td><td><form method='post'>" +
+            "<input name='name'><button name='do' value='rename'>Rename</button></form></td></tr></table></main>");
+        var (view, col) = Build(p, new PanelPage { Doc = doc });
+        Assert.Equal(new[] { "Save" }, col.Controls.OfType<Button>().Select(b => b.Text));
+
+        var sent = doc.DocumentNode;
+        view.Submit += (_, button, _) => { sent = button; return Task.CompletedTask; };
+        typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(col.Controls.OfType<ListBox>().Single(), new object[] { EventArgs.Empty });
+        Assert.Null(sent);
+        return Task.CompletedTask;
     });
 }
