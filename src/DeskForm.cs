@@ -58,7 +58,7 @@ public class DeskForm : Form
         {
             // Only the controls built at the page's width (multiline boxes and lists) are stretched.
             // Single-line boxes keep their size.
-            foreach (Control? c in _col.Controls)
+            foreach (Control c in _col.Controls)
                 if (c is TextBox { Multiline: true } or ListBox)
                     c.Width = Math.Max(600, _col.ClientSize.Width - 40);
         };
@@ -144,7 +144,7 @@ public class DeskForm : Form
     {
         if (_panel is null) return;
         if (MessageBox.Show(this, "Sign out?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question)
-            != System.Windows.Forms.DialogResult.Yes) return;
+            != DialogResult.Yes) return;
 
         var logout = _page?.Doc.DocumentNode.SelectSingleNode("//header//form[contains(@action,'p=logout')]");
         try
@@ -235,8 +235,8 @@ public class DeskForm : Form
                     else
                     {
                         Sounds.Play(Sound.Problem);
-                        MessageBox.Show(this, $"Your sign-in had run out, so that wasn't sent. You are signed in " +
-                            $"again: please do it once more.", Text);
+                        MessageBox.Show(this, "Your sign-in had run out, so that wasn't sent. You are signed in " +
+                            "again: please do it once more.", Text);
                         // The form is not sent again. The current page is reloaded instead, so the
                         // person can resend it.
                         result = await _panel.GetAsync(_page.Url);
@@ -301,7 +301,7 @@ public class DeskForm : Form
         // A problem message wins. Otherwise any message plays Page, and none plays Quiet.
         Sounds.Play(messages.Any(m => m.Error) ? Sound.Problem : messages.Count > 0 ? Sound.Page : Sound.Quiet);
         SetStatus(_lastMessages.Length > 0 ? _lastMessages : page.Title);
-        (view.First ?? (Control)_col).Focus();
+        (view.First ?? _col).Focus();
 
         // Messages are always spoken. The title on its own is spoken only when SpeakPages is on.
         if (_settings.SpeakPages || messages.Count > 0)
@@ -315,7 +315,7 @@ public class DeskForm : Form
             FileName = f.FileName,
             Title = "Save " + f.FileName,
         };
-        if (sd.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
+        if (sd.ShowDialog(this) != DialogResult.OK) return;
         File.WriteAllBytes(sd.FileName, f.Data);
         Sounds.Play(Sound.Download);
         // Size in MB with one decimal: 1,572,864 bytes gives "1.5 MB".
@@ -420,20 +420,20 @@ public class DeskForm : Form
     /// <summary>Sounds, saying page titles, and installing updates by themselves.</summary>
     private void Options()
     {
-        var sounds = System.Windows.Forms.MessageBox.Show(this, "Play sounds? (Yes for on, No for off)",
+        var sounds = MessageBox.Show(this, "Play sounds? (Yes for on, No for off)",
             "Options - List Desk", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
         // Cancel on the first question leaves every option unchanged. The later questions offer no
         // Cancel.
-        if (sounds == System.Windows.Forms.DialogResult.Cancel) return;
-        _settings.SoundsOn = sounds == System.Windows.Forms.DialogResult.Yes;
+        if (sounds == DialogResult.Cancel) return;
+        _settings.SoundsOn = sounds == DialogResult.Yes;
 
-        var speakPages = System.Windows.Forms.MessageBox.Show(this, "Say each page's title aloud when it opens? (Messages like Saved are always said.)",
+        var speakPages = MessageBox.Show(this, "Say each page's title aloud when it opens? (Messages like Saved are always said.)",
             "Options - List Desk", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-        _settings.SpeakPages = speakPages == System.Windows.Forms.DialogResult.Yes;
+        _settings.SpeakPages = speakPages == DialogResult.Yes;
 
-        var autoUpdate = System.Windows.Forms.MessageBox.Show(this, "Install updates by themselves?",
+        var autoUpdate = MessageBox.Show(this, "Install updates by themselves?",
             "Options - List Desk", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-        _settings.AutoUpdate = autoUpdate == System.Windows.Forms.DialogResult.Yes;
+        _settings.AutoUpdate = autoUpdate == DialogResult.Yes;
 
         _settings.Save();
         Sounds.On = _settings.SoundsOn;
@@ -468,7 +468,7 @@ public class DeskForm : Form
             if (!quiet &&
                 MessageBox.Show(this, $"List Desk {version} is available.\r\n\r\n" +
                     string.Join("\r\n", lines) + "\r\n\r\nInstall it now?", Text,
-                    MessageBoxButtons.YesNo) != System.Windows.Forms.DialogResult.Yes)
+                    MessageBoxButtons.YesNo) != DialogResult.Yes)
                 return;
 
             ScreenReader.Speak(this, $"Installing List Desk {version}. It will open again in a moment.", true);

@@ -669,7 +669,7 @@ public class PageView
 
     /// <summary>Files chosen in this form, for the multipart body.</summary>
     public IEnumerable<(string field, string path)> FilesFor(HtmlNode form) =>
-        _files.Where(f => PageView.Ancestor(f.Key, "form") == form)
+        _files.Where(f => Ancestor(f.Key, "form") == form)
               .SelectMany(f => f.Value.Split('\n').Select(p => (f.Key.GetAttributeValue("name", "file"), p)));
 
     /// <summary>

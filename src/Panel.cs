@@ -74,12 +74,12 @@ public class Panel
         {
             CookieContainer = _cookies,
             AllowAutoRedirect = true,
-            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
         });
 
         _http.Timeout = TimeSpan.FromMinutes(5);
         _http.DefaultRequestHeaders.UserAgent.ParseAdd(
-            $"{"List Desk".Replace(" ", "")}/{Updater.CurrentDisplay}");
+            $"ListDesk/{Updater.CurrentDisplay}");
     }
 
     /// <summary>An address the panel gave a page — a &lt;form&gt;'s action is often empty,
