@@ -287,11 +287,11 @@ public class PageView
         var rows = (table.SelectNodes("./tbody/tr|./tr") ?? Enumerable.Empty<HtmlNode>())
             .Where(r => r.SelectSingleNode("./td") != null || r.SelectSingleNode("./th[@scope='row']") != null)
             .ToList();
-        var fieldy = table.SelectSingleNode(".//td//input[not(@type='hidden') and not(@type='submit')]|.//td//select|.//td//textarea") != null;
+        var hasFields = table.SelectSingleNode(".//td//input[not(@type='hidden') and not(@type='submit')]|.//td//select|.//td//textarea") != null;
 
         // Editable cells with no form inside the table: each row becomes its own question. The
         // fields bind to inForm or their enclosing form; a field with neither gets no control.
-        if (fieldy && table.SelectSingleNode(".//form") == null)
+        if (hasFields && table.SelectSingleNode(".//form") == null)
         {
             // Settings: each row is its own question, with its fields below it.
             AddLabel(cap + ":");
@@ -454,13 +454,13 @@ public class PageView
             case "p": if (Is(n, "help")) return; break;   // under its control
             case "fieldset":
                 // A fieldset of radio buttons reads as one question whose answer is a choice.
-                var boxesPreview = n.SelectNodes(".//input[@type='radio']");
+                var radios = n.SelectNodes(".//input[@type='radio']");
                 // Radios become one choice only when they all share one name.
-                if (boxesPreview != null && boxesPreview.Count > 0
-                    && boxesPreview.Select(r => r.GetAttributeValue("name", "")).Distinct().Count() == 1)
+                if (radios != null && radios.Count > 0
+                    && radios.Select(r => r.GetAttributeValue("name", "")).Distinct().Count() == 1)
                 {
                     FlushText();
-                    BuildRadios(n, boxesPreview.ToList(), form);
+                    BuildRadios(n, radios.ToList(), form);
                     return;
                 }
                 break;
